@@ -48,7 +48,7 @@ class MainWindow : Window
 
     public MainWindow()
     {
-        _http = new HttpClient { BaseAddress = new Uri("https://portal.example"), Timeout = TimeSpan.FromSeconds(30) };
+        _http = new HttpClient { BaseAddress = new Uri(Environment.GetEnvironmentVariable("VELRARA_PORTAL") ?? "https://portal.example"), Timeout = TimeSpan.FromSeconds(30) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("VelraRa/1.3.2");
         _dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".seiranlink");
         _sessionFile = Path.Combine(_dir, "session.token");
@@ -164,7 +164,11 @@ class MainWindow : Window
             if (_token.Length == 0) { ShowLogin(); return; }
             await AfterLoginAsync();
         }
-        catch (Exception exception) { ShowLogin(exception.Message); }
+        catch (Exception exception)
+        {
+            if (exception is HttpRequestException { StatusCode: null }) _ = LoadNoticeAsync(emergency: true);
+            ShowLogin(exception.Message);
+        }
     }
 
     void ShowLogin(string error = "")
@@ -199,6 +203,7 @@ class MainWindow : Window
             }
             catch (Exception exception)
             {
+                if (exception is HttpRequestException { StatusCode: null }) _ = LoadNoticeAsync(emergency: true);
                 err.Text = exception.Message; err.IsVisible = true;
                 login.IsEnabled = true; login.Content = "登 录";
             }
@@ -854,7 +859,7 @@ class MainWindow : Window
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
             client.DefaultRequestHeaders.UserAgent.ParseAdd("VelraRa/1.3.2");
-            var payload = await client.GetStringAsync("https://notices.example/.well-known/service-notices.json");
+            var payload = await client.GetStringAsync(Environment.GetEnvironmentVariable("VELRARA_NOTICES") ?? "https://notices.example/.well-known/service-notices.json");
             using var document = JsonDocument.Parse(payload);
             var notice = document.RootElement.GetProperty("welvetix");
             // Emergency mode shows a message even when the notice is not marked active.
@@ -934,7 +939,7 @@ class MainWindow : Window
         _updateButton.Content = "正在下载…";
         try
         {
-            var apiBase = new Uri("https://portal.example");
+            var apiBase = _http.BaseAddress!;
             // A relative url resolves against the portal base. An absolute one must still be https
             // on the same host.
             var source = new Uri(apiBase, info.url);
