@@ -88,7 +88,7 @@ class MainWindow : Window
         DockPanel.SetDock(_noticeBar, Dock.Top);
         root.Children.Add(header);
         root.Children.Add(_noticeBar);
-        root.Children.Add(_host);
+        root.Children.Add(new ScrollViewer { Content = _host });
         Content = root;
 
         _host.Content = BuildBusyView("正在启动…");
