@@ -35,6 +35,14 @@ sealed class Harness : IAsyncDisposable
         return new Harness { Portal = portal, Home = home };
     }
 
+    public static async Task<Harness> SignedInAsync(long paidSeconds = 0, long speedBytes = 0)
+    {
+        var harness = await StartAsync(paidSeconds, speedBytes);
+        await harness.OpenAsync();
+        await harness.SignInAsync();
+        return harness;
+    }
+
     public string File(string name) => Path.Combine(Home, ".seiranlink", name);
 
     public async Task<MainWindow> OpenAsync(string waitFor = "登录账户")

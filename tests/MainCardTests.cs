@@ -9,9 +9,7 @@ public class MainCardTests
     [AvaloniaFact]
     public async Task UnpaidAndExpiredAccountsCannotConnect()
     {
-        await using var harness = await Harness.StartAsync();
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync();
         Assert.Equal("● 当前没有有效订阅，请联系客服开通或续费。", harness.Status);
         Assert.False(harness.Button("请联系客服开通或续费").IsEnabled);
         harness.Click("退出登录");
@@ -24,9 +22,7 @@ public class MainCardTests
     [AvaloniaFact]
     public async Task LinesAndModeAreChosenAndBuiltInLinesStandInForFailedDirectory()
     {
-        await using var harness = await Harness.StartAsync();
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync();
         var lines = harness.Window!.GetLogicalDescendants().OfType<ComboBox>().Single();
         Assert.Equal(4, lines.ItemCount);
         lines.SelectedIndex = 2;
@@ -44,9 +40,7 @@ public class MainCardTests
     [AvaloniaFact]
     public async Task SpeedSwitchShowsBalanceAndNeedsOne()
     {
-        await using var harness = await Harness.StartAsync(paidSeconds: 3600, speedBytes: 1610612736);
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync(paidSeconds: 3600, speedBytes: 1610612736);
         Assert.True(harness.Has("剩余 1.50 GiB"));
         var speed = harness.Window!.GetLogicalDescendants().OfType<ToggleSwitch>().Single();
         speed.IsChecked = true;
@@ -65,9 +59,7 @@ public class MainCardTests
     [AvaloniaFact]
     public async Task ConnectRunsCoreWithChosenConfigAndDisconnectStopsIt()
     {
-        await using var harness = await Harness.StartAsync(paidSeconds: 3600);
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync(paidSeconds: 3600);
         harness.Window!.GetLogicalDescendants().OfType<ComboBox>().Single().SelectedIndex = 2;
         harness.Click("全局代理");
         Assert.Equal("● 已连接 · 东京 01", await harness.ConnectAsync());
@@ -84,9 +76,7 @@ public class MainCardTests
     [AvaloniaFact]
     public async Task ConnectReportsCheckPayloadStartAndSubscriptionFailures()
     {
-        await using var harness = await Harness.StartAsync(paidSeconds: 3600);
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync(paidSeconds: 3600);
         harness.Portal.Faults["/api/v1/config"] = (200, """{"outbounds":[{"type":"direct"}]}""");
         Assert.StartsWith("● 配置校验失败：FATAL", await harness.ConnectAsync());
         harness.Portal.Faults["/api/v1/config"] = (200, "{}");
@@ -103,9 +93,7 @@ public class MainCardTests
     [AvaloniaFact]
     public async Task AccountMeterDisconnectsWhenSubscriptionEnds()
     {
-        await using var harness = await Harness.StartAsync(paidSeconds: 12);
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync(paidSeconds: 12);
         Assert.StartsWith("● 已连接", await harness.ConnectAsync());
         await Harness.Until(() => harness.Has("订阅已到期 / 请联系续费"), seconds: 45);
         await Harness.Until(() => !Harness.Listening(harness.CorePort));

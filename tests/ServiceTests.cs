@@ -12,9 +12,16 @@ public class ServiceTests
         harness.Window!.Close();
 
         harness.Portal.Data.Notice.Active = false;
+        var emergency = "【公告】" + harness.Portal.Data.Notice.EmergencyZh;
         Environment.SetEnvironmentVariable("VELRARA_PORTAL", "https://127.0.0.1:" + Harness.FreePort());
+        Directory.CreateDirectory(Path.GetDirectoryName(harness.File("session.token"))!);
+        File.WriteAllText(harness.File("session.token"), "stored");
+        await harness.OpenAsync(emergency);
+        harness.Window!.Close();
+
+        File.Delete(harness.File("session.token"));
         await harness.OpenAsync();
-        await harness.SignInAsync(waitFor: "【公告】" + harness.Portal.Data.Notice.EmergencyZh);
+        await harness.SignInAsync(waitFor: emergency);
     }
 
     [AvaloniaFact]

@@ -45,9 +45,7 @@ public class SessionTests
     [AvaloniaFact]
     public async Task LogOutStopsCoreAndForgetsSession()
     {
-        await using var harness = await Harness.StartAsync(paidSeconds: 3600);
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync(paidSeconds: 3600);
         Assert.StartsWith("● 已连接", await harness.ConnectAsync());
         harness.Click("退出登录");
         Assert.True(harness.Has("登录账户"));
@@ -58,9 +56,7 @@ public class SessionTests
     [AvaloniaFact]
     public async Task ClosingWindowStopsCore()
     {
-        await using var harness = await Harness.StartAsync(paidSeconds: 3600);
-        await harness.OpenAsync();
-        await harness.SignInAsync();
+        await using var harness = await Harness.SignedInAsync(paidSeconds: 3600);
         Assert.StartsWith("● 已连接", await harness.ConnectAsync());
         harness.Window!.Close();
         Assert.False(Harness.Listening(harness.CorePort));
