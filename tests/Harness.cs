@@ -45,12 +45,11 @@ sealed class Harness : IAsyncDisposable
 
     public string File(string name) => Path.Combine(Home, ".seiranlink", name);
 
-    public async Task<MainWindow> OpenAsync(string waitFor = "登录账户")
+    public async Task OpenAsync(string waitFor = "登录账户")
     {
         Window = new MainWindow();
         Window.Show();
         await Until(() => Has(waitFor));
-        return Window;
     }
 
     public async Task SignInAsync(string password = Password, string waitFor = "退出登录")

@@ -93,7 +93,7 @@ public class MainCardTests
     [AvaloniaFact]
     public async Task AccountMeterDisconnectsWhenSubscriptionEnds()
     {
-        await using var harness = await Harness.SignedInAsync(paidSeconds: 12);
+        await using var harness = await Harness.SignedInAsync(paidSeconds: 15);
         Assert.StartsWith("● 已连接", await harness.ConnectAsync());
         await Harness.Until(() => harness.Has("订阅已到期 / 请联系续费"), seconds: 45);
         await Harness.Until(() => !Harness.Listening(harness.CorePort));
