@@ -59,6 +59,6 @@ public class SessionTests
         await using var harness = await Harness.SignedInAsync(paidSeconds: 3600);
         Assert.StartsWith("● 已连接", await harness.ConnectAsync());
         harness.Window!.Close();
-        Assert.False(Harness.Listening(harness.CorePort));
+        await Harness.Until(() => !Harness.Listening(harness.CorePort));
     }
 }
