@@ -45,6 +45,12 @@ sealed class Harness : IAsyncDisposable
 
     public string File(string name) => Path.Combine(Home, ".seiranlink", name);
 
+    public void StoreToken(string token)
+    {
+        Directory.CreateDirectory(Path.Combine(Home, ".seiranlink"));
+        System.IO.File.WriteAllText(File("session.token"), token);
+    }
+
     public async Task OpenAsync(string waitFor = "登录账户")
     {
         Window = new MainWindow();

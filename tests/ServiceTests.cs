@@ -14,8 +14,7 @@ public class ServiceTests
         harness.Portal.Data.Notice.Active = false;
         var emergency = "【公告】" + harness.Portal.Data.Notice.EmergencyZh;
         Environment.SetEnvironmentVariable("VELRARA_PORTAL", "https://127.0.0.1:" + Harness.FreePort());
-        Directory.CreateDirectory(Path.GetDirectoryName(harness.File("session.token"))!);
-        File.WriteAllText(harness.File("session.token"), "stored");
+        harness.StoreToken("stored");
         await harness.OpenAsync(emergency);
         harness.Window!.Close();
 

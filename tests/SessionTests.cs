@@ -31,13 +31,12 @@ public class SessionTests
         using var http = new HttpClient();
         var login = await http.PostAsJsonAsync(harness.Portal.Address + "/api/v1/login",
             new { account = Harness.Account, password = Harness.Password, remember = true });
-        Directory.CreateDirectory(Path.GetDirectoryName(harness.File("session.token"))!);
-        File.WriteAllText(harness.File("session.token"), (await login.Content.ReadFromJsonAsync<Auth>())!.token);
+        harness.StoreToken((await login.Content.ReadFromJsonAsync<Auth>())!.token);
         await harness.OpenAsync("退出登录");
         Assert.False(harness.Has("登录账户"));
         harness.Window!.Close();
 
-        File.WriteAllText(harness.File("session.token"), "rejected");
+        harness.StoreToken("rejected");
         await harness.OpenAsync("登录账户");
         Assert.False(File.Exists(harness.File("session.token")));
     }
