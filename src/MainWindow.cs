@@ -888,11 +888,12 @@ class MainWindow : Window
 
     async Task CheckUpdateAsync(bool byUser)
     {
-        // This flag drops overlapping checks. UI changes are posted because the method can run off
-        // the UI thread.
+        // This flag drops overlapping checks. UI changes are invoked because the method can run off
+        // the UI thread. They are not posted, so they land in order and before a caller starts the
+        // download.
         if (_checkingUpdate) return;
         _checkingUpdate = true;
-        Dispatcher.UIThread.Post(() =>
+        Dispatcher.UIThread.Invoke(() =>
         {
             if (_updateButton != null) { _updateButton.IsEnabled = false; _updateButton.Content = "检查中…"; }
             if (byUser && _updateStatus != null) _updateStatus.Text = "正在检查新版本…";
@@ -907,7 +908,7 @@ class MainWindow : Window
             // Only a strictly newer version is offered. An equal or older server version clears
             // any pending update.
             _availableUpdate = remote > local ? update : null;
-            Dispatcher.UIThread.Post(() =>
+            Dispatcher.UIThread.Invoke(() =>
             {
                 if (_updateStatus != null)
                 {
@@ -923,12 +924,12 @@ class MainWindow : Window
         }
         catch (Exception exception)
         {
-            if (byUser) Dispatcher.UIThread.Post(() => { if (_updateStatus != null) _updateStatus.Text = "检查失败：" + exception.Message; });
+            if (byUser) Dispatcher.UIThread.Invoke(() => { if (_updateStatus != null) _updateStatus.Text = "检查失败：" + exception.Message; });
         }
         finally
         {
             _checkingUpdate = false;
-            Dispatcher.UIThread.Post(() => { if (_updateButton != null) _updateButton.IsEnabled = true; });
+            Dispatcher.UIThread.Invoke(() => { if (_updateButton != null) _updateButton.IsEnabled = true; });
         }
     }
 

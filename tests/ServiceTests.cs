@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 
 namespace VelraRa.Tests;
@@ -30,8 +32,21 @@ public class ServiceTests
         harness.Portal.Faults["/api/v1/client-update"] = (503, "");
         await harness.OpenAsync();
         await harness.SignInAsync();
-        harness.Portal.Faults.Clear();
+        // The download goes through a listener that holds it until the button has been checked.
+        using var held = new TcpListener(IPAddress.Loopback, 0);
+        held.Start();
+        var update = harness.Portal.UpdateInfo("linux");
+        harness.Portal.Faults["/api/v1/client-update"] = (200, JsonSerializer.Serialize(
+            update with { Url = $"https://127.0.0.1:{((IPEndPoint)held.LocalEndpoint).Port}{update.Url}" }));
         harness.Click("检查更新");
+        await Harness.Until(() => harness.Has("正在下载…"));
+        await Task.Delay(500);
+        Assert.False(harness.Button("正在下载…").IsEnabled);
+        using var client = await held.AcceptTcpClientAsync();
+        using var portal = new TcpClient();
+        await portal.ConnectAsync(IPAddress.Loopback, new Uri(harness.Portal.Address).Port);
+        _ = client.GetStream().CopyToAsync(portal.GetStream());
+        _ = portal.GetStream().CopyToAsync(client.GetStream());
         await Harness.Until(() => harness.Has("已打开安装包"));
         Assert.True(File.Exists(Path.Combine(harness.Home, "Downloads", "VelraRa-1.4.0.deb")));
     }
