@@ -44,7 +44,6 @@ class MainWindow : Window
     TextBlock? _speedBalanceText, _mainStatus;
     ToggleSwitch? _speedSwitch;
     Button? _connectButton;
-    string _logPath = "";
 
     public MainWindow()
     {
@@ -361,9 +360,7 @@ class MainWindow : Window
             // without publishing a new client. If the directory endpoint is
             // unavailable, fall back to canonical codes instead of blocking a user.
             var directory = await _http.GetFromJsonAsync<NodeDirectory>("/api/v1/nodes");
-            var remote = directory?.nodes?.Where(n => !string.IsNullOrWhiteSpace(n.code)).ToList();
-            if (remote == null) remote = new();
-            var nodes = remote;
+            var nodes = directory?.nodes?.Where(n => !string.IsNullOrWhiteSpace(n.code)).ToList() ?? new();
             // An empty or all-blank directory is treated like a failed request, so the built-in
             // lines are used.
             if (nodes.Count == 0) throw new Exception("empty");
@@ -644,21 +641,18 @@ class MainWindow : Window
             ApplyMembershipStatus();
             throw new InvalidOperationException(MembershipNotice());
         }
-        _logPath = Path.Combine(_dir, "singbox.log");
-        var logPath = _logPath;
+        var logPath = Path.Combine(_dir, "singbox.log");
         var proc = await Task.Run(() =>
         {
             var core = EnsureCore();
             Directory.CreateDirectory(_dir);
             var path = Path.Combine(_dir, "config.json");
             var temporaryPath = path + ".tmp";
-            JsonDocument validated;
             try
             {
                 // This only confirms the payload is a JSON object with an "outbounds" array. The
                 // full check is left to the core itself.
-                validated = JsonDocument.Parse(config);
-                using (validated)
+                using (var validated = JsonDocument.Parse(config))
                 {
                     var root = validated.RootElement;
                     if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("outbounds", out var outbounds) || outbounds.ValueKind != JsonValueKind.Array)
@@ -806,8 +800,7 @@ class MainWindow : Window
             var stdout = process.StandardOutput.ReadToEndAsync();
             var stderr = process.StandardError.ReadToEndAsync();
             process.WaitForExit();
-            Task[] readers = [stdout, stderr];
-            Task.WaitAll(readers);
+            Task.WaitAll(stdout, stderr);
             var details = string.Join("\n", new[] { stdout.Result, stderr.Result }.Where(s => !string.IsNullOrWhiteSpace(s)));
             // ExitCode is read only after WaitForExit, and only exit code 0 counts as a passed
             // check.
@@ -953,7 +946,7 @@ class MainWindow : Window
             var updateDir = Path.Combine(_dir, "updates");
             Directory.CreateDirectory(updateDir);
             var extension = OperatingSystem.IsWindows() ? ".exe" : OperatingSystem.IsMacOS() ? ".zip" : ".deb";
-            var target = Path.Combine(updateDir, "VelraRa".Replace(" ", "-") + "-" + info.version + extension);
+            var target = Path.Combine(updateDir, "VelraRa-" + info.version + extension);
             var temp = target + ".part";
             // A stale .part file is removed first, because CreateNew throws when the file already
             // exists.
